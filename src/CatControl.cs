@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Net.Mail;
-using System.Net.Json;
 using System.Collections.Concurrent;
 using System.Management;
 

@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Net.Mail;
-using System.Net.Json;
 using System.ComponentModel.Design;
 using System.Collections.Concurrent;
 
