@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SelbeNix.Tests
+{
+    /// <summary>Shared helpers: settings reset, temporary folders, form pumping.</summary>
+    static class H
+    {
+        public static string Tmp(string name = null)
+        {
+            string d = Path.Combine(Path.GetTempPath(), "selbenix-tests", name ?? Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        /// <summary>Puts the static settings back to their defaults, with no ini file.</summary>
+        public static void ResetSettings()
+        {
+            string ini = Path.Combine(AppSettings.AppDir, "SelbeNix.ini");
+            if (File.Exists(ini)) File.Delete(ini);
+            AppSettings.MyCall = "YB1XYZ"; AppSettings.MyGrid = ""; AppSettings.MyName = "";
+            AppSettings.MyAddress = ""; AppSettings.MyEmail = ""; AppSettings.LastLog = "";
+            AppSettings.Cat = new CatSettings(); AppSettings.Cw = new CwSettings();
+            AppSettings.ServerUrl = "http://127.0.0.1:9/"; AppSettings.ServerToken = ""; AppSettings.ServerUser = "";
+            AppSettings.LookupUrl = "http://127.0.0.1:9/lookup.php?callsign={CALL}"; AppSettings.LookupToken = "";
+            AppSettings.AutoLookup = false;
+        }
+
+        /// <summary>Runs the message loop until cond holds or the time is up.</summary>
+        public static bool Pump(Func<bool> cond, int ms = 5000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                if (cond()) return true;
+                Thread.Sleep(10);
+            }
+            return cond();
+        }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (var d in All(c)) yield return d;
+            }
+        }
+
+        public static T Find<T>(Control root, string text) where T : Control
+        {
+            return All(root).OfType<T>().First(c => c.Text == text);
+        }
+
+        /// <summary>The text box placed right under the label with this text.</summary>
+        public static TextBox Box(Control root, string label)
+        {
+            var l = All(root).OfType<Label>().First(x => x.Text == label && x.Visible);
+            return l.Parent.Controls.OfType<TextBox>().First(t => t.Left == l.Left && t.Top > l.Top && t.Top - l.Top < 40);
+        }
+
+        /// <summary>Answers the next modal window (dialog or message box) with handle, while action runs.</summary>
+        public static void OnDialog(Action<Form> handle, Action action)
+        {
+            var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+            var t = new System.Windows.Forms.Timer { Interval = 50 };
+            t.Tick += delegate
+            {
+                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible);
+                if (f == null) return;
+                t.Stop();
+                handle(f);
+            };
+            t.Start();
+            try { action(); } finally { t.Stop(); t.Dispose(); }
+        }
+
+        public static object Call(Type t, string name, object target, params object[] args)
+        {
+            return t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        public static Qso Q(string call, string band = "40M", string mode = "SSB", string exch = "", int min = 0)
+        {
+            return new Qso { Call = call, Band = band, Mode = mode, ExchRcvd = exch, Nr = min + 1,
+                             TimeUtc = new DateTime(2026, 8, 1, 10, 0, 0, DateTimeKind.Utc).AddMinutes(min) };
+        }
+
+        public static UdcContest Udc(string text)
+        {
+            string p = Path.Combine(Tmp(), "t.udc");
+            File.WriteAllText(p, text);
+            return UdcContest.Load(p);
+        }
+    }
+}
