@@ -75,7 +75,7 @@ namespace SelbeNix.Tests
             var t = new System.Windows.Forms.Timer { Interval = 50 };
             t.Tick += delegate
             {
-                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible);
+                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible && x.Modal);
                 if (f == null) return;
                 t.Stop();
                 handle(f);
