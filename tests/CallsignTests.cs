@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using Xunit;
 
 namespace SelbeNix.Tests
@@ -39,27 +37,6 @@ namespace SelbeNix.Tests
             n = CallsignDb.Parse("#WDLCALL\t1\t1765000000\nYD3AA\tAgus\t\tJawa Timur\toi52\n", d, out ts);
             Assert.Equal("Jawa Timur", d["YD3AA"].Qth);
             Assert.Equal("OI52", d["YD3AA"].Locator);
-        }
-
-        sealed class Server : IDisposable
-        {
-            public readonly string Data = H.Tmp();
-            readonly Process p;
-            public readonly int Port;
-            public Server()
-            {
-                var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                l.Start(); Port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-                File.WriteAllText(Path.Combine(Data, "accounts.tsv"), "YB1XYZ\trahasia\n");
-                Records("YB1ABC\tBudi\tBandung\tJawa Barat\tOI33JD\t100\nYC2AA\tSiti\tSemarang\tJawa Tengah\tOI22\t200\n");
-                string stub = Path.GetFullPath(Path.Combine(AppSettings.AppDir, "../../../../stubs/server.py"));
-                p = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" " + Port + " --data \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-                H.Pump(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch { return false; } }, 10000);
-                AppSettings.ServerUrl = "http://127.0.0.1:" + Port;
-                AppSettings.LookupUrl = "http://127.0.0.1:" + Port + "/lookup.php?callsign={CALL}";
-            }
-            public void Records(string tsv) { File.WriteAllText(Path.Combine(Data, "callsigns.tsv"), tsv); }
-            public void Dispose() { try { p.Kill(); } catch { } }
         }
 
         static string Error(Func<System.Threading.Tasks.Task> f)

@@ -13,6 +13,7 @@ namespace SelbeNix.Tests
         public long Hz = 7085000;
         public string Proto;
         public bool Nak, Mute;
+        public int DtrChanges;
         public readonly List<string> Commands = new List<string>();
         readonly List<byte> rx = new List<byte>(), tx = new List<byte>();
         public FakeRadio(string proto) { Proto = proto; }
@@ -24,7 +25,7 @@ namespace SelbeNix.Tests
             lock (tx) { n = Math.Min(n, tx.Count); tx.CopyTo(0, b, o, n); tx.RemoveRange(0, n); return n; }
         }
         public void DiscardInBuffer() { lock (tx) tx.Clear(); }
-        public void SetDtr(bool on) { }
+        public void SetDtr(bool on) { DtrChanges++; }
         public void SetRts(bool on) { }
         public void Close() { }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -232,6 +231,89 @@ namespace SelbeNix.Tests
                 Assert.Equal("OI33", AppSettings.MyGrid);
                 Assert.True(File.Exists(Path.Combine(AppSettings.AppDir, "SelbeNix.ini")));
             }
+        }
+    
+        [Fact]
+        public void FollowsTheRadioQsysItAndKeysCwThroughTheCatPort()
+        {
+            var radio = new FakeRadio("KENWOOD");
+            CatRadio.PortFactory = s => radio;
+            try
+            {
+                AppSettings.Cat = new CatSettings { Protocol = CatProtocols.Kenwood, Port = "FAKE", PollMs = 100 };
+                AppSettings.Cw = new CwSettings { Port = "CAT", Dtr = CwLineFunc.Cw, Rts = CwLineFunc.None, Wpm = 40, PttDelayMs = 0 };
+                LogWith("001");
+                var f = Open();
+                var combos = H.All(f).OfType<ComboBox>().ToList();
+                Assert.True(H.Pump(() => combos[1].Text == "CW", 3000));      // the radio is in CW
+                radio.Hz = 21025000;
+                Assert.True(H.Pump(() => combos[0].Text == "15M", 3000));
+                Assert.Contains(H.All(f).OfType<TextBox>(), t => t.Text == "21025");
+                Type(f, "Call", "7012");
+                f.Key(Keys.Return, H.Box(f, "Call"));
+                Assert.True(H.Pump(() => radio.Hz == 7012000, 3000));
+                Assert.Equal("40M", combos[0].Text);
+
+                Type(f, "Call", "YC2AA");
+                int before = radio.DtrChanges;
+                f.Key(Keys.F4, H.Box(f, "Call"));                          // F4 = my call
+                Assert.True(H.Pump(() => radio.DtrChanges > before + 4, 3000));
+                f.Key(Keys.Escape, H.Box(f, "Call"));
+                Assert.Equal("YC2AA", H.Box(f, "Call").Text);              // Esc stopped CW, no wipe
+                f.Key(Keys.PageUp, H.Box(f, "Call"));
+                Assert.Equal(42, AppSettings.Cw.Wpm);
+                f.Close();
+            }
+            finally { CatRadio.PortFactory = null; }
+        }
+
+        [Fact]
+        public void LooksCallsUpFillsNamesAndShowsTheServerOnline()
+        {
+            using (var server = new Server())
+            {
+                AppSettings.ServerToken = "";
+                CallsignDb.LoginAsync("YB1XYZ", "rahasia").Wait();
+                CallsignDb.UpdateAsync(true).Wait();
+                string path = LogWith("001", "", H.Q("YC2AA"), H.Q("JA1AA", min: 1));
+                var f = Open();
+                Assert.True(H.Pump(() => f.Controls.OfType<StatusStrip>().Single().Items[0].Text == "\u25cf Online", 8000));
+                string msg = null;
+                H.OnDialog(d => { msg = d.Text; d.Close(); }, () => Menu(f, "&Edit", "Lengkapi").PerformClick());
+                Assert.Equal("Lengkapi Nama & Kota", msg);
+                var saved = LogFile.Load(path).Qsos;
+                Assert.Equal(new[] { "Siti", "Semarang", "OI22", "" }, new[] { saved[0].Name, saved[0].Qth, saved[0].Locator, saved[1].Name });
+
+                server.Records("YD3ZZ\tAgus\tSurabaya\tJawa Timur\tOI52\t1\n");
+                Type(f, "Call", "YD3ZZ");
+                f.Key(Keys.F5, H.Box(f, "Call"));
+                Assert.True(H.Pump(() => H.Box(f, "Name").Text == "Agus", 5000));
+                Assert.Equal("Surabaya", H.Box(f, "Kota/QTH").Text);
+                f.Close();
+            }
+            CallsignDb.DeleteLocal();
+        }
+
+        [Fact]
+        public void ChangingTheContestRescoresTheOpenLog()
+        {
+            string path = LogWith("001", "", H.Q("YC2AA", exch: "PTK"), H.Q("YC2AB", min: 1, exch: "PTK"));
+            Directory.CreateDirectory(AppSettings.UdcDir);
+            string udc = Path.Combine(AppSettings.UdcDir, "zz_kab.udc");
+            File.WriteAllText(udc, "Name=ZZKAB\nExchange1=RST KAB\nMultiplier1Type=KAB\nPoints=3\nIsMultPer=4\n");
+            try
+            {
+                var f = Open();
+                H.OnDialog(d =>
+                {
+                    H.All(d).OfType<ComboBox>().First(c => c.Items.Contains("GENERAL")).SelectedItem = "ZZKAB";
+                    H.Find<Button>(d, "OK").PerformClick();
+                }, () => Menu(f, "&File", "&Upload UDC").PerformClick());
+                Assert.Contains(H.All(f).OfType<Label>(), l => l.Text.StartsWith("Score: 6 "));
+                Assert.Equal("ZZKAB", LogFile.Load(path).Header.LogType);
+                f.Close();
+            }
+            finally { File.Delete(udc); }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net.Sockets;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -101,5 +103,26 @@ namespace SelbeNix.Tests
             File.WriteAllText(p, text);
             return UdcContest.Load(p);
         }
+    }
+    /// <summary>stubs/server.py on a free loopback port, with data of the test's own; settings point at it.</summary>
+    sealed class Server : IDisposable
+    {
+        public readonly string Data = H.Tmp();
+        readonly Process p;
+        public readonly int Port;
+        public Server()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start(); Port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            File.WriteAllText(Path.Combine(Data, "accounts.tsv"), "YB1XYZ\trahasia\n");
+            Records("YB1ABC\tBudi\tBandung\tJawa Barat\tOI33JD\t100\nYC2AA\tSiti\tSemarang\tJawa Tengah\tOI22\t200\n");
+            string stub = Path.GetFullPath(Path.Combine(AppSettings.AppDir, "../../../../stubs/server.py"));
+            p = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" " + Port + " --data \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            H.Pump(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch { return false; } }, 10000);
+            AppSettings.ServerUrl = "http://127.0.0.1:" + Port;
+            AppSettings.LookupUrl = "http://127.0.0.1:" + Port + "/lookup.php?callsign={CALL}";
+        }
+        public void Records(string tsv) { File.WriteAllText(Path.Combine(Data, "callsigns.tsv"), tsv); }
+        public void Dispose() { try { p.Kill(); } catch { } }
     }
 }
