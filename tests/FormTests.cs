@@ -213,7 +213,7 @@ namespace SelbeNix.Tests
                     Assert.Equal("ZZTES", f.Contest.Name);
                 }
             }
-            finally { File.Delete(udc); }
+            finally { File.Delete(udc); Directory.Delete(AppSettings.UdcDir); }
         }
 
         [Fact]
@@ -313,7 +313,7 @@ namespace SelbeNix.Tests
                 Assert.Equal("ZZKAB", LogFile.Load(path).Header.LogType);
                 f.Close();
             }
-            finally { File.Delete(udc); }
+            finally { File.Delete(udc); Directory.Delete(AppSettings.UdcDir); }
         }
     }
 }

@@ -16,9 +16,17 @@ namespace SelbeNix.Tests
     /// <summary>Shared helpers: settings reset, temporary folders, form pumping.</summary>
     static class H
     {
+        static readonly string TmpRoot = Path.Combine(Path.GetTempPath(), "selbenix-tests-" + Process.GetCurrentProcess().Id);
+
+        static H()
+        {
+            // Everything the tests write outside their own program folder goes below TmpRoot.
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(TmpRoot, true); } catch { } };
+        }
+
         public static string Tmp(string name = null)
         {
-            string d = Path.Combine(Path.GetTempPath(), "selbenix-tests", name ?? Guid.NewGuid().ToString("N"));
+            string d = Path.Combine(TmpRoot, name ?? Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
             return d;
         }
