@@ -9,7 +9,7 @@ input: "f 7085000" (Hz) or "m CW". Each command received and each change is prin
 --cw-path /dev/ttyUSB1 opens a second pty for a separate CW keying port (its DTR/RTS are logged
 by ttylines.so, not here).
 """
-import argparse, os, select, sys, tty
+import argparse, os, select, signal, sys, tty
 
 MODES = ["LSB", "USB", "CW", "CW-R", "AM", "FM", "RTTY", "RTTY-R"]
 ICOM = {"LSB": 0, "USB": 1, "AM": 2, "CW": 3, "RTTY": 4, "FM": 5, "CW-R": 7, "RTTY-R": 8}
@@ -142,6 +142,7 @@ def main():
     ap.add_argument("--path", default="/dev/ttyUSB0")
     ap.add_argument("--cw-path", default="", help="second pty for a CW keying port, e.g. /dev/ttyUSB1")
     a = ap.parse_args()
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))   # so that the links are removed
     radio = Radio(a.protocol, int(a.civ, 16))
     master, _slave = make_pty(a.path)
     links = [a.path]
