@@ -188,7 +188,7 @@ namespace SelbeNix
         int Dit { get { return 1200 / wpm; } }
 
         /// <summary>Waits ms; true when aborted meanwhile.</summary>
-        bool Wait(int ms) { return ms > 0 ? abort.WaitOne(ms) : abort.WaitOne(0); }
+        bool Wait(int ms) { return abort.WaitOne(Math.Max(0, ms)); }
 
         void Raise(bool busy, string text)
         {

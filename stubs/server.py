@@ -57,6 +57,10 @@ class Handler(BaseHTTPRequestHandler):
         if self.command != "HEAD":
             self.wfile.write(body)
 
+    def query(self):
+        u = urlparse(self.path)
+        return u, {k: v[0] for k, v in parse_qs(u.query).items()}
+
     def user(self):
         auth = self.headers.get("Authorization", "")
         tok = auth[7:].strip() if auth.startswith("Bearer ") else ""
@@ -67,8 +71,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send(200, "")
 
     def do_GET(self):
-        u = urlparse(self.path)
-        q = {k: v[0] for k, v in parse_qs(u.query).items()}
+        u, q = self.query()
         page = u.path.rsplit("/", 1)[-1]
         if page == "":
             self.send(200, "stub server", "text/plain")
@@ -116,8 +119,7 @@ class Handler(BaseHTTPRequestHandler):
             self.send(200, body, "text/plain; charset=utf-8")
 
     def do_POST(self):
-        u = urlparse(self.path)
-        q = {k: v[0] for k, v in parse_qs(u.query).items()}
+        u, q = self.query()
         n = int(self.headers.get("Content-Length", "0") or 0)
         raw = self.rfile.read(n) if n > 0 else b""
         if u.path.rsplit("/", 1)[-1] != "auth.php" or q.get("action") != "login":

@@ -32,14 +32,19 @@ static void remember(int fd, const char *path)
     lines[fd] = 0;
 }
 
+/* Records the path of a device the program opens, so the line log can name the port. */
+static int opened(int fd, const char *path)
+{
+    if (fd >= 0 && strncmp(path, "/dev/", 5) == 0) remember(fd, path);
+    return fd;
+}
+
 int open(const char *path, int flags, ...)
 {
     static int (*real)(const char *, int, ...);
     if (!real) real = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, "open");
     va_list ap; va_start(ap, flags); mode_t mode = va_arg(ap, int); va_end(ap);
-    int fd = real(path, flags, mode);
-    if (fd >= 0 && strncmp(path, "/dev/", 5) == 0) remember(fd, path);
-    return fd;
+    return opened(real(path, flags, mode), path);
 }
 
 int open64(const char *path, int flags, ...)
@@ -47,9 +52,7 @@ int open64(const char *path, int flags, ...)
     static int (*real)(const char *, int, ...);
     if (!real) real = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, "open64");
     va_list ap; va_start(ap, flags); mode_t mode = va_arg(ap, int); va_end(ap);
-    int fd = real(path, flags, mode);
-    if (fd >= 0 && strncmp(path, "/dev/", 5) == 0) remember(fd, path);
-    return fd;
+    return opened(real(path, flags, mode), path);
 }
 
 static void log_change(int fd, int before, int after)

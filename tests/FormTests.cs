@@ -181,7 +181,7 @@ namespace SelbeNix.Tests
                 Assert.Equal("0", n("CA 3"));
                 var grid = H.All(r).OfType<DataGridView>().Single();
                 Assert.Equal(5, grid.Rows.Count);
-                H.All(r).OfType<Label>().First(l => l.Text == "Jumlah QSO (DUPE)").Parent.Controls.OfType<Label>().Last().Text = "1";
+                H.All(r).OfType<Label>().First(l => l.Text == "Jumlah QSO (DUPE)").Parent.Controls.OfType<Label>().Last().Text = "x";   // proves the recount
                 var combo = H.All(r).OfType<ComboBox>().First(c => c.Items.Contains("Callsign saja"));
                 combo.SelectedItem = "Callsign + Band + Mode";
                 Assert.Equal("1", n("Jumlah QSO (DUPE)"));

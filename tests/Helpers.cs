@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -24,9 +23,9 @@ namespace SelbeNix.Tests
             AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(TmpRoot, true); } catch { } };
         }
 
-        public static string Tmp(string name = null)
+        public static string Tmp()
         {
-            string d = Path.Combine(TmpRoot, name ?? Guid.NewGuid().ToString("N"));
+            string d = Path.Combine(TmpRoot, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
             return d;
         }
@@ -92,11 +91,6 @@ namespace SelbeNix.Tests
             };
             t.Start();
             try { action(); } finally { t.Stop(); t.Dispose(); }
-        }
-
-        public static object Call(Type t, string name, object target, params object[] args)
-        {
-            return t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args);
         }
 
         public static Qso Q(string call, string band = "40M", string mode = "SSB", string exch = "", int min = 0)
