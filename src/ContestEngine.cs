@@ -68,9 +68,9 @@ namespace SelbeNix
             }
             if (t.Contains("GRID") || t.Contains("LOCATOR"))
             {
-                // A stored locator of 4 or more characters wins over the exchange.
-                string g = q.Locator.Length >= 4 ? q.Locator : ExchToken(q.ExchRcvd, field);
-                return g.Length < 4 ? "" : g.Substring(0, 4).ToUpperInvariant();
+                // Grid square: 4 karakter pertama grid penerima
+                string g = ReceivedGrid(q, field);
+                return g.Length < 4 ? "" : g.Substring(0, 4);
             }
             if (t.Contains("CONT"))
             {
@@ -336,19 +336,21 @@ namespace SelbeNix
             // ZONE, FIELD and free exchange types fall through as exchange types, so ValidMults
             // applies to them.
             return !t.Contains("DXCC") && !t.Contains("COUNTRY") && !t.Contains("PREFIX") && !t.Contains("WPX")
-                && !t.Contains("GRID") && !t.Contains("CONT");
+                && !t.Contains("GRID") && !t.Contains("CONT") && !t.Contains("NEGARA") && !t.Contains("LOCATOR");
         }
 
         /// <summary>Apakah <paramref name="candidate"/> (QSO tentatif yg belum ada di log) akan jadi multiplier baru?</summary>
         public bool WouldBeNewMult(List<Qso> log, Qso candidate)
         {
-            return IsNewMult(log, candidate, Udc.Mult1Type, Udc.Mult1Per, Udc.Mult1Field)
-                || IsNewMult(log, candidate, Udc.Mult2Type, Udc.Mult2Per, 0);
+            return IsNewMult(log, candidate, Udc.Mult1Type, Udc.Mult1Per, Udc.Mult1Field, true)
+                || IsNewMult(log, candidate, Udc.Mult2Type, Udc.Mult2Per, 0, false);
         }
-        bool IsNewMult(List<Qso> log, Qso candidate, string type, string per, int field)
+        bool IsNewMult(List<Qso> log, Qso candidate, string type, string per, int field, bool listed)
         {
             string v = MultValue(candidate, type, field);
             if (v.Length == 0) return false;
+            // As in Recalc, a Mult1 exchange value counts only when ValidMults lists it.
+            if (listed && Udc.ValidMults.Count > 0 && !Udc.ValidMults.Contains(v) && IsExchType(type)) return false;
             foreach (Qso q in log)
                 if (!q.IsDupe && PerKey(per, q) == PerKey(per, candidate) && MultValue(q, type, field) == v) return false;
             return true;
@@ -417,10 +419,10 @@ namespace SelbeNix
         {
             switch (field)
             {
-                case "SNT": case "SENTRST": case "SNTRST": case "SENTREPORT": return q.RstSent;
+                case "SNT": case "SENTRST": case "SNTRST": case "SENTREPORT": case "RST_SENT": return q.RstSent;
                 case "SENTNR": case "SNTNR": case "SENTEXCHANGE": case "SENTEXCH": return q.ExchSent;
                 case "CALLSIGN": case "CALL": return q.Call;
-                case "RCV": case "RCVRST": case "RECEIVEREPORT": return q.RstRcvd;
+                case "RCV": case "RCVRST": case "RECEIVEREPORT": case "RST_RCVD": return q.RstRcvd;
                 case "NAME": return q.Name;
                 case "QTH": return q.Qth;
                 case "GRID": case "GRIDSQUARE": return q.Locator;

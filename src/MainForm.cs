@@ -45,6 +45,7 @@ public class MainForm : Form {
 	Button[] fkeyButtons = new Button[8];
 	Label lblCw, lblHint;
 	Button btnLookup;
+	ToolStripMenuItem miShortcutKeys;
 
 	Timer clockTimer, lookupTimer, netBlinkTimer, netCheckTimer;
 	bool? isOnline;				//null = belum cek
@@ -188,7 +189,7 @@ public class MainForm : Form {
 		}));
 
 		var helpM = new ToolStripMenuItem("&Help");
-		helpM.DropDownItems.Add(Mi("&Shortcut Keys", Keys.F1, delegate {
+		helpM.DropDownItems.Add(miShortcutKeys = Mi("&Shortcut Keys", Keys.F1, delegate {
 			MessageBox.Show(this,
 				"Enter (di Call)   : pindah ke Exchange + lookup\r\n" +
 				"Enter (di Exch)   : LOG QSO\r\n" +
@@ -214,9 +215,9 @@ public class MainForm : Form {
 
 	static ToolStripMenuItem Mi(string text, Keys keys, EventHandler click) {
 		var i = new ToolStripMenuItem(text);
-		// F1 and F5 are only shown, not registered as shortcut keys. ProcessCmdKey handles F5
-		// itself, and F1 sends macro 1 in CW mode.
-		if (keys != Keys.None && keys != Keys.F5 && keys != Keys.F1) i.ShortcutKeys = keys;
+		// F5 is only shown, not registered as a shortcut key: ProcessCmdKey handles it itself.
+		// In CW mode F1 sends macro 1, so UpdateCwUi lifts its shortcut there.
+		if (keys != Keys.None && keys != Keys.F5) i.ShortcutKeys = keys;
 		if (keys == Keys.F5) i.ShortcutKeyDisplayString = "F5";
 		if (keys == Keys.F1) i.ShortcutKeyDisplayString = "F1";
 		i.Click += click;
@@ -670,6 +671,7 @@ public class MainForm : Form {
 		lblCw.Visible = show;
 		lblHint.Visible = !show;
 		btnLookup.Text = show ? "Lookup" : "Lookup [F5]";
+		miShortcutKeys.ShortcutKeys = show ? Keys.None : Keys.F1;
 		if (cw != null && !cw.Busy) {
 			lblCw.Text = cw.Wpm + " WPM";
 			lblCw.BackColor = Theme.Blue;
@@ -950,8 +952,8 @@ public class MainForm : Form {
 				string bands = string.Join(",", g.Select(q => q.Band).Distinct());
 				lstCheck.Items.Add(g.Key.PadRight(11) + " " + bands);
 				shown.Add(g.Key);
-				// The count is checked after adding, so at most 41 calls are listed.
-				if (lstCheck.Items.Count > 40) break;
+				// At most 40 calls are listed.
+				if (lstCheck.Items.Count >= 40) break;
 			}
 		}
 		lstCheck.EndUpdate();

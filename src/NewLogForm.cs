@@ -292,8 +292,10 @@ namespace SelbeNix
             // Setting SelectedIndex fires OnLogTypeChanged, which resets the Mode combo and may
             // overwrite Sent Exchange.
             cboLogType.SelectedIndex = sel >= 0 ? sel : 0;
-            // Assigned after the selection so the saved exchange wins over the UDC default.
+            // Assigned after the selection so the saved exchange, and the saved mode of an existing
+            // log, win over the UDC defaults.
             txtSent.Text = h.SentExchange;
+            if (current != null) SelectCombo(cboMode, h.CatMode);
             Theme.Apply(this);
         }
 

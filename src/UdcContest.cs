@@ -423,7 +423,15 @@ namespace SelbeNix
                 "GenericPrintStringHeader", "SpecialInstructions", "ScoreSummaryMultNames",
                 "QsoErrorString", "IsWorkable", "WebAddress", "Exchange1", "Multiplier1Type",
                 "Multiplier2Type", "Multiplier1PerBand", "Multiplier2PerBand", "Multiplier1Filename",
-                "Points", "PointsDistanceKm"
+                "Points", "PointsDistanceKm", "ContestName", "LongName", "Cabrillo", "Modes", "Dupe", "Dupes",
+                "Exchange", "ExchangeFields", "Exch", "Mult1Name", "Multiplier1", "Mult1Type", "Mult2Name",
+                "Multiplier2", "Mult2Type", "Mult1PerBand", "Mult2PerBand", "Multiplier1Count", "Multiplier2Count",
+                "MultipliersPerBand", "Multiplier1Field", "Mult1Field", "Mult1File", "SectionFile", "PointsPerQso",
+                "QsoPoints", "PointsDefault", "DistancePointsKm", "PointsSameCountry", "PointsOwnCountry",
+                "PointsSameContinent", "PointsOwnContinent", "PointsDiffContinent", "PointsDifferentContinent",
+                "PointsOtherContinent", "PointsSSB", "PointsCW", "PointsRTTY", "PointsDIGI", "PointsFM", "PointsFT8",
+                "PointsFT4", "SSBPoints", "CWPoints", "RTTYPoints", "DIGIPoints", "FMPoints", "FT8Points", "FT4Points",
+                "Rules", "RulesUrl", "Url", "MultSqlString1"
             };
             foreach (KeyValuePair<string, string> kvp in kv)
             {

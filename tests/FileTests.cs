@@ -48,6 +48,8 @@ namespace SelbeNix.Tests
             Assert.StartsWith("; semua QSO 1 poin", u.RulesText);
             Assert.Contains("FooKey = bar", u.UnsupportedKeys);
             Assert.Contains("!! Key", u.SetupText());
+            u = H.Udc("ContestName=X\nMultiplier1Field=2\nMult1Type=EXCH\nModes=CW\nQsoPoints=2\nCWPoints=3\n");
+            Assert.DoesNotContain("!!", u.SetupText());
         }
 
         [Fact]
@@ -77,6 +79,9 @@ namespace SelbeNix.Tests
 
             new ContestEngine(LoadKalbar()).ExportCabrillo(p, log);
             Assert.Contains("QSO:  7085 PH 2026-08-01 1005 YB1XYZ        59  001  YC2AA         Siti", File.ReadAllLines(p));
+            log.Qsos[0].RstRcvd = "57";
+            new ContestEngine(H.Udc("Name=R\nCabrilloString=RST_SENT,3,SENTNR,4,CALL,13,RST_RCVD,3,EXCH,6\n")).ExportCabrillo(p, log);
+            Assert.Contains("QSO:  7085 PH 2026-08-01 1005 YB1XYZ        59  001  YC2AA         57  PTK", File.ReadAllLines(p));
         }
 
         [Fact]

@@ -211,6 +211,14 @@ namespace SelbeNix.Tests
                     Assert.Equal(new[] { "ZZTES", "Tes Contest", "ZZ-TES", udc, "005", "CW" },
                                  new[] { f.Header.LogType, f.Header.DisplayName, f.Header.CabrilloName, f.Header.UdcFile, f.Header.SentExchange, f.Header.CatMode });
                     Assert.Equal("ZZTES", f.Contest.Name);
+                    // Ganti Contest keeps the saved Category Mode.
+                    f.Header.CatMode = "SSB";
+                    using (var g = new NewLogForm(f.Header, 1, null))
+                    {
+                        g.Show();
+                        H.Find<Button>(g, "OK").PerformClick();
+                        Assert.Equal("SSB", g.Header.CatMode);
+                    }
                 }
             }
             finally { File.Delete(udc); Directory.Delete(AppSettings.UdcDir); }

@@ -52,6 +52,22 @@ namespace SelbeNix.Tests
             Assert.Equal(5L * 4, e.Score);
             Assert.True(e.WouldBeNewMult(log, H.Q("YE9ZZ", exch: "JB")));
             Assert.False(e.WouldBeNewMult(log, H.Q("YC2ZZ", exch: "JB")));
+            Assert.False(new ContestEngine(H.Udc("Name=M\nMultiplier1Type=PROV\n" + mults)).WouldBeNewMult(log, H.Q("YE9ZZ", exch: "ZZ")));
+        }
+
+        [Fact]
+        public void GridAndCountryMultipliersAreNoExchangeTypes()
+        {
+            var grid = new ContestEngine(H.Udc("Name=G\nMultiplier1Type=GRID\n"));
+            var q = H.Q("YC2AA", exch: "59 OJ11"); q.Locator = "OI33JD";
+            Assert.Equal("OJ11", grid.MultValue(q, "GRID", 0));
+            Assert.Equal("OJ11", grid.MultValue(H.Q("YC2AA", exch: "OJ11 59"), "GRID", 0));
+            q = H.Q("YC2AA"); q.Locator = "ABCD";
+            Assert.Equal("", grid.MultValue(q, "GRID", 0));
+            var log = new List<Qso> { H.Q("YC2AA"), H.Q("JA1AA", min: 1) };
+            var e = new ContestEngine(H.Udc("Name=N\nMultiplier1Type=NEGARA\n[MULTS]\nPTK,SKW\n"));
+            e.Recalc(log);
+            Assert.Equal(2, e.TotalMult1);
         }
 
         [Fact]
