@@ -320,8 +320,8 @@ namespace SelbeNix
         static string DecodeResponse(byte[] body)
         {
             byte[] cur = body;
-            // The text is checked before each unzip, so up to two nested gzip layers are accepted.
-            for (int pass = 0; pass < 3; pass++)
+            // The text is checked before each of up to three unzips and after the last one.
+            for (int pass = 0; pass <= 3; pass++)
             {
                 string txt = Encoding.UTF8.GetString(cur);
                 int m = txt.IndexOf("#WDLCALL", StringComparison.Ordinal);
@@ -330,12 +330,16 @@ namespace SelbeNix
 
                 // Searched on raw bytes, since gzip data is not valid UTF-8 text.
                 int g = IndexOfGzip(cur);
-                if (g < 0) return null;
+                if (g < 0 || pass == 3) return null;
                 try
                 {
-                    byte[] slice = new byte[cur.Length - g];
-                    Array.Copy(cur, g, slice, 0, slice.Length);
-                    cur = Encoding.UTF8.GetBytes(Gunzip(slice));
+                    // Each layer is unzipped to bytes, so an inner gzip layer stays intact.
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        using (GZipStream gz = new GZipStream(new MemoryStream(cur, g, cur.Length - g), CompressionMode.Decompress))
+                            gz.CopyTo(ms);
+                        cur = ms.ToArray();
+                    }
                 }
                 catch { return null; }
             }

@@ -124,6 +124,7 @@ namespace SelbeNix
                 r.Qth = Tag(t, KeyQth);
                 r.Country = Tag(t, KeyCountry);
                 r.Locator = Tag(t, KeyLoc).ToUpperInvariant();
+                r.Source = "online";
                 return r.Found ? r : null;
             }
             return null;

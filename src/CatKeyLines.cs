@@ -11,11 +11,13 @@ namespace SelbeNix
         public void SetDtr(bool on) { cat.SetDtr(on); }
         public void SetRts(bool on) { cat.SetRts(on); }
 
-        /// <summary>Only the lines are released; the port itself stays with CatRadio.</summary>
+        /// <summary>
+        /// The lines go back to their Radio / CAT settings; the port itself stays with CatRadio.
+        /// </summary>
         public void Close()
         {
-            cat.SetDtr(false);
-            cat.SetRts(false);
+            cat.SetDtr(AppSettings.Cat.Dtr);
+            cat.SetRts(AppSettings.Cat.Rts);
         }
     }
 }

@@ -340,8 +340,9 @@ namespace SelbeNix
                 while (true)
                 {
                     int start = IndexOfPreamble(buf);
-                    // With no FE FE pair, everything buffered is thrown away.
-                    if (start < 0) { buf.Clear(); break; }
+                    // With no FE FE pair, everything buffered is thrown away but a trailing FE, which
+                    // may be the first half of the next preamble.
+                    if (start < 0) { buf.RemoveRange(0, buf.Count - (buf.Count > 0 && buf[buf.Count - 1] == 0xFE ? 1 : 0)); break; }
                     // The search starts after the preamble so the terminator is never taken from
                     // it.
                     int end = buf.IndexOf(0xFD, start + 2);

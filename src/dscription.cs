@@ -99,9 +99,9 @@ namespace SelbeNix
             string d = CallDasar(C);
             if (Regex.IsMatch(d, "^(Y[B-H]|7[A-I]|8[A-I]|P[K-O])"))
             {
-                // A trailing "/digit" overrides the digit in the base call: YB1ABC/9 uses area row
-                // 9. Any digit 0–9 has a row in AREA_YB.
-                var ms = Regex.Match(C, @"/(\d)$"); var md = Regex.Match(d, @"\d");
+                // The area is the first digit after the two-character prefix (8A1ABC: 1); a trailing
+                // "/digit" overrides it: YB1ABC/9 uses area row 9. Any digit 0–9 has a row in AREA_YB.
+                var ms = Regex.Match(C, @"/(\d)$"); var md = Regex.Match(d.Substring(2), @"\d");
                 int zon = ms.Success ? int.Parse(ms.Groups[1].Value) : (md.Success ? int.Parse(md.Value) : -1);
                 // A matching prefix with no digit falls back to a central point.
                 if (zon >= 0) { lat = AREA_YB[zon, 0]; lon = AREA_YB[zon, 1]; } else { lat = -2.5; lon = 118; }
@@ -139,9 +139,9 @@ namespace SelbeNix
             double a = lat1 * D2R, b = lat2 * D2R, dl = (lon2 - lon1) * D2R;
             double y = Math.Sin(dl) * Math.Cos(b);
             double x = Math.Cos(a) * Math.Sin(b) - Math.Sin(a) * Math.Cos(b) * Math.Cos(dl);
-            // Atan2 returns −180..180. Adding 360 and taking the remainder makes it non-negative,
-            // but rounding 359.6 still yields 360.
-            return (int)Math.Round(((Math.Atan2(y, x) / D2R) + 360.0) % 360.0);
+            // Atan2 returns −180..180. Adding 360 makes it non-negative, and the remainder after
+            // rounding keeps 359.6 at 0.
+            return (int)Math.Round((Math.Atan2(y, x) / D2R) + 360.0) % 360;
         }
 
         internal static readonly string[] URUT_BAND = {

@@ -148,6 +148,7 @@ def main():
     links = [a.path]
     watch = [master, sys.stdin]
     cw = None
+    pending = b""
     if a.cw_path:
         cw, _cws = make_pty(a.cw_path)
         links.append(a.cw_path)
@@ -163,18 +164,21 @@ def main():
             if cw is not None and cw in r:
                 os.read(cw, 4096)
             if sys.stdin in r:
-                line = sys.stdin.readline()
-                if not line:
+                data = os.read(sys.stdin.fileno(), 4096)
+                if not data:
                     watch.remove(sys.stdin)
                     continue
-                p = line.split()
-                if len(p) == 2 and p[0] == "f" and p[1].isdigit():
-                    radio.set_hz(int(p[1]))
-                elif len(p) == 2 and p[0] == "m" and p[1].upper() in MODES:
-                    radio.mode = p[1].upper()
-                    print("VFO -> %d Hz %s" % (radio.hz, radio.mode), flush=True)
-                elif p:
-                    print("commands: f <Hz> | m <" + "|".join(MODES) + ">", flush=True)
+                # every complete line that has arrived; a partial one waits for the rest
+                *lines, pending = (pending + data).split(b"\n")
+                for line in lines:
+                    p = line.decode(errors="replace").split()
+                    if len(p) == 2 and p[0] == "f" and p[1].isdigit():
+                        radio.set_hz(int(p[1]))
+                    elif len(p) == 2 and p[0] == "m" and p[1].upper() in MODES:
+                        radio.mode = p[1].upper()
+                        print("VFO -> %d Hz %s" % (radio.hz, radio.mode), flush=True)
+                    elif p:
+                        print("commands: f <Hz> | m <" + "|".join(MODES) + ">", flush=True)
     except KeyboardInterrupt:
         pass
     finally:

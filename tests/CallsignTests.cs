@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using System.Text;
 using Xunit;
 
 namespace SelbeNix.Tests
@@ -18,6 +21,7 @@ namespace SelbeNix.Tests
             Assert.Null(CallsignLookup.Parse("{\"country\":\"Indonesia\"}", "YB1ABC"));
             r = CallsignLookup.Parse("<r><name>Budi &amp; Co</name><qth>Bandung</qth></r>", "YB1ABC");
             Assert.Equal("Budi & Co", r.Name);
+            Assert.Equal("online", r.Source);
             Assert.Null(CallsignLookup.Parse("not found", "YB1ABC"));
             Assert.Null(CallsignLookup.Parse("{bad json", "YB1ABC"));
         }
@@ -37,6 +41,20 @@ namespace SelbeNix.Tests
             n = CallsignDb.Parse("#WDLCALL\t1\t1765000000\nYD3AA\tAgus\t\tJawa Timur\toi52\n", d, out ts);
             Assert.Equal("Jawa Timur", d["YD3AA"].Qth);
             Assert.Equal("OI52", d["YD3AA"].Locator);
+        }
+
+        [Fact]
+        public void ExportInsideTwoGzipLayersIsRead()
+        {
+            byte[] body = Encoding.UTF8.GetBytes("#WDLCALL\t1\t5\nYB1ABC\tBudi\n");
+            for (int i = 0; i < 2; i++)
+                using (var ms = new MemoryStream())
+                {
+                    using (var gz = new GZipStream(ms, CompressionMode.Compress)) gz.Write(body, 0, body.Length);
+                    body = ms.ToArray();
+                }
+            var decode = typeof(CallsignDb).GetMethod("DecodeResponse", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.StartsWith("#WDLCALL\t1\t5\nYB1ABC", (string)decode.Invoke(null, new object[] { body }));
         }
 
         static string Error(Func<System.Threading.Tasks.Task> f)

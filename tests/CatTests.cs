@@ -12,20 +12,20 @@ namespace SelbeNix.Tests
     {
         public long Hz = 7085000;
         public string Proto;
-        public bool Nak, Mute;
-        public int DtrChanges;
+        public bool Nak, Mute, Dtr;
+        public int DtrChanges, Chunk = int.MaxValue;
         public readonly List<string> Commands = new List<string>();
         readonly List<byte> rx = new List<byte>(), tx = new List<byte>();
         public FakeRadio(string proto) { Proto = proto; }
 
         public bool IsOpen { get { return true; } }
-        public int BytesToRead { get { lock (tx) return tx.Count; } }
+        public int BytesToRead { get { lock (tx) return Math.Min(Chunk, tx.Count); } }
         public int Read(byte[] b, int o, int n)
         {
             lock (tx) { n = Math.Min(n, tx.Count); tx.CopyTo(0, b, o, n); tx.RemoveRange(0, n); return n; }
         }
         public void DiscardInBuffer() { lock (tx) tx.Clear(); }
-        public void SetDtr(bool on) { DtrChanges++; }
+        public void SetDtr(bool on) { DtrChanges++; Dtr = on; }
         public void SetRts(bool on) { }
         public void Close() { }
 
@@ -131,8 +131,27 @@ namespace SelbeNix.Tests
             var s2 = S("ICOM"); s2.CivAddress = 0x70;
             Assert.Null(CatRadio.Test(s2, out hz, out mode));
             Assert.StartsWith("FE-FE-70-E0-03", radio.Commands[0]);
+            // A reply read one byte at a time.
+            radio = new FakeRadio("ICOM") { Chunk = 1 };
+            Assert.Null(CatRadio.Test(S("ICOM"), out hz, out mode));
             CatRadio.PortFactory = s => { throw new UnauthorizedAccessException(); };
             Assert.Contains("sedang dipakai", CatRadio.Test(S("ICOM"), out hz, out mode));
+        }
+
+        [Fact]
+        public void CwOnTheCatPortGivesItsDtrBack()
+        {
+            var radio = new FakeRadio("ICOM");
+            CatRadio.PortFactory = s => radio;
+            AppSettings.Cat = new CatSettings { Dtr = true };
+            using (var cat = new CatRadio(S("ICOM")))
+            {
+                cat.Start();
+                Assert.True(H.Pump(() => cat.Connected, 3000));
+                new CatKeyLines(cat).Close();
+                Assert.True(radio.Dtr);
+            }
+            H.ResetSettings();
         }
 
         [Fact]

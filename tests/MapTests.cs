@@ -37,6 +37,11 @@ namespace SelbeNix.Tests
                 Assert.Equal(PetaGeo.WarnaBand("40M"), grid.Warna);
                 Assert.Contains(H.All(f).OfType<Label>(), l => l.Text.Contains("4 QSO di peta") && l.Text.Contains("1 QSO tanpa posisi"));
             }
+            double lat, lon;
+            Assert.True(PetaGeo.PrefixKeLL("8A1ABC", out lat, out lon));
+            Assert.Equal(new[] { -6.9, 107.6 }, new[] { lat, lon });
+            PetaGeo.PrefixKeLL("7A3XYZ", out lat, out lon);
+            Assert.Equal(new[] { -7.5, 112.7 }, new[] { lat, lon });
         }
 
         [Fact]
@@ -80,6 +85,7 @@ namespace SelbeNix.Tests
             Assert.Equal(90, PetaGeo.Arah(0, 0, 0, 10));
             Assert.Equal(270, PetaGeo.Arah(0, 0, 0, -10));
             Assert.Equal(0, PetaGeo.Arah(0, 0, 10, 0));
+            Assert.Equal(0, PetaGeo.Arah(0, 0, 10, -0.07));
             Assert.Equal(111, (int)ContestEngine.GridKm("JJ00", "JJ01"));
             Assert.Equal(-1, ContestEngine.GridKm("JJ00", "ZZ99"));
             Assert.Equal("YB1XYZ", PetaGeo.CallDasar("VK/yb1xyz/P"));
