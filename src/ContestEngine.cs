@@ -307,7 +307,7 @@ namespace SelbeNix
                 // The ValidMults list only filters exchange-type multipliers. DXCC, prefix, grid
                 // and continent values always count. Mult2 has no such filter and always reads the
                 // last exchange token.
-                if (m1.Length > 0 && (Udc.ValidMults.Count == 0 || Udc.ValidMults.Contains(m1) || !IsExchType(Udc.Mult1Type)))
+                if (m1.Length > 0 && Mult1Listed(m1))
                 {
                     // The PerKey prefix makes the same value count again on each band, mode or
                     // band-mode pair. With any other Per value it counts once per log.
@@ -328,6 +328,10 @@ namespace SelbeNix
         {
             switch (per) { case "BAND": return q.Band + "|"; case "MODE": return q.Mode + "|"; case "BANDMODE": return q.Band + "|" + q.Mode + "|"; }
             return "";
+        }
+        bool Mult1Listed(string v)
+        {
+            return Udc.ValidMults.Count == 0 || Udc.ValidMults.Contains(v) || !IsExchType(Udc.Mult1Type);
         }
         /// <summary>Tipe yang benar-benar berupa exchange → nilainya harus ada di daftar ValidMults.</summary>
         static bool IsExchType(string t)
@@ -350,7 +354,7 @@ namespace SelbeNix
             string v = MultValue(candidate, type, field);
             if (v.Length == 0) return false;
             // As in Recalc, a Mult1 exchange value counts only when ValidMults lists it.
-            if (listed && Udc.ValidMults.Count > 0 && !Udc.ValidMults.Contains(v) && IsExchType(type)) return false;
+            if (listed && !Mult1Listed(v)) return false;
             foreach (Qso q in log)
                 if (!q.IsDupe && PerKey(per, q) == PerKey(per, candidate) && MultValue(q, type, field) == v) return false;
             return true;
