@@ -42,7 +42,7 @@ namespace SelbeNix
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.Clear(Color.Transparent);
-                    g.DrawIcon(new Icon(ico, 48, 48), new Rectangle(0, 0, 48, 48));
+                    using (Icon sized = new Icon(ico, 48, 48)) g.DrawIcon(sized, new Rectangle(0, 0, 48, 48));
                 }
                 return bmp;
             }

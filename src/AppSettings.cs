@@ -230,11 +230,15 @@ namespace SelbeNix
                 sb.AppendLine("CwCutZero=" + (Cw.CutZero ? "1" : "0"));
                 for (int i = 0; i < 8; i++)
                     sb.AppendLine("CwF" + (i + 1) + "=" + ((Cw.MacroNames[i] ?? "").Replace("|", "/")) + "|" + (Cw.MacroTexts[i] ?? ""));
-                // The whole file is rewritten. If the install folder is not writable, the catch
-                // leaves the settings unsaved without notice.
+                // The whole file is rewritten. If the install folder is not writable, the user is
+                // told that the settings were not saved.
                 File.WriteAllText(IniPath, sb.ToString(), Encoding.UTF8);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Pengaturan tidak bisa disimpan ke " + IniPath + ":\r\n" + ex.Message,
+                    "SelbeNix.ini", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
         // Token disimpan DPAPI-protected per user, agar tak tampak

@@ -222,12 +222,14 @@ namespace SelbeNix
                 try { resp = await wc.DownloadStringTaskAsync(new Uri(Url("auth.php?action=me"))); }
                 catch (WebException ex)
                 {
-                    var hr0 = ex.Response as HttpWebResponse;
-                    // Only 401/403 end the session. Other errors return null so an offline user
-                    // stays logged in.
-                    if (hr0 != null && (hr0.StatusCode == HttpStatusCode.Unauthorized || hr0.StatusCode == HttpStatusCode.Forbidden))
-                    { Logout(); return false; }
-                    return null;   // gagal jaringan / error lain
+                    using (var hr0 = ex.Response as HttpWebResponse)
+                    {
+                        // Only 401/403 end the session. Other errors return null so an offline user
+                        // stays logged in.
+                        if (hr0 != null && (hr0.StatusCode == HttpStatusCode.Unauthorized || hr0.StatusCode == HttpStatusCode.Forbidden))
+                        { Logout(); return false; }
+                        return null;   // gagal jaringan / error lain
+                    }
                 }
                 Dictionary<string, object> r = null;
                 try { r = new JavaScriptSerializer().DeserializeObject(resp) as Dictionary<string, object>; }
@@ -267,12 +269,14 @@ namespace SelbeNix
                 try { body = await wc.DownloadDataTaskAsync(new Uri(Url("callsign_export.php?since=" + since.ToString(System.Globalization.CultureInfo.InvariantCulture)))); }
                 catch (WebException ex)
                 {
-                    var hr = ex.Response as HttpWebResponse;
-                    if (hr != null && (hr.StatusCode == HttpStatusCode.Unauthorized || hr.StatusCode == HttpStatusCode.Forbidden))
-                    { Logout(); throw new Exception("Sesi login habis. Silakan login lagi."); }
-                    if (hr != null && hr.StatusCode == HttpStatusCode.NotFound)
-                        throw new Exception("File callsign_export.php belum ada di " + Url("") + " (upload ke folder yang sama dengan auth.php).");
-                    throw new Exception(ReadError(ex, "Download gagal"));
+                    using (var hr = ex.Response as HttpWebResponse)
+                    {
+                        if (hr != null && (hr.StatusCode == HttpStatusCode.Unauthorized || hr.StatusCode == HttpStatusCode.Forbidden))
+                        { Logout(); throw new Exception("Sesi login habis. Silakan login lagi."); }
+                        if (hr != null && hr.StatusCode == HttpStatusCode.NotFound)
+                            throw new Exception("File callsign_export.php belum ada di " + Url("") + " (upload ke folder yang sama dengan auth.php).");
+                        throw new Exception(ReadError(ex, "Download gagal"));
+                    }
                 }
 
                 string tsv = DecodeResponse(body);

@@ -24,6 +24,7 @@ public class MainForm : Form {
 	//tombol / field entry
 	ListView lvLog;
 	ListView lvScore;
+	Font boldFont, totalFont;			//font tebal baris mult & baris Total, dibuat sekali
 	ComboBox cboBand, cboMode;
 	TextBox txtFreq, txtCall, txtSnt, txtSntNr, txtRcv, txtEx1, txtEx2, txtName, txtQth;
 	Label lblEx1, lblEx2, lblStatus, lblSentExch, lblClock, lblCountry, lblInfo;
@@ -1042,9 +1043,6 @@ public class MainForm : Form {
 		q.ExchSent = txtSntNr.Visible && txtSntNr.Text.Trim().Length > 0 ? txtSntNr.Text.Trim().ToUpperInvariant() : NextSentExch();
 		int nr;
 		if (FixedSentContest() && q.ExchSent.Length > 0 && q.ExchSent.All(char.IsDigit) && int.TryParse(q.ExchSent, out nr)) q.ExchSent = nr.ToString();	//angka: nol di depan dibuang
-		// ExchSent is computed before this call, so changing the header affects only later QSOs,
-		// not this one.
-		RememberFixedSent(q.ExchSent);		//nomor yg diketik jadi patokan QSO berikutnya - Sent Exchange di header ikut berubah
 		q.ExchRcvd = BuildExch();
 		q.Name = txtName.Text.Trim();
 		q.Qth = txtQth.Text.Trim();
@@ -1069,6 +1067,9 @@ public class MainForm : Form {
 			return;
 		}
 		Qso q = BuildQso();
+		// ExchSent is computed before this call, so changing the header affects only later QSOs,
+		// not this one.
+		RememberFixedSent(q.ExchSent);		//nomor yg diketik jadi patokan QSO berikutnya - Sent Exchange di header ikut berubah
 		// Max + 1 rather than count + 1, so numbers stay unique after deletions: Nr 1, 2, 4 gives
 		// 5.
 		q.Nr = log.Qsos.Count == 0 ? 1 : log.Qsos.Max(x => x.Nr) + 1;
@@ -1210,7 +1211,7 @@ public class MainForm : Form {
 		//log list
 		lvLog.BeginUpdate();
 		lvLog.Items.Clear();
-		var boldFont = new Font(lvLog.Font, FontStyle.Bold);
+		boldFont = boldFont ?? new Font(lvLog.Font, FontStyle.Bold);
 		foreach (var q in log.Qsos.OrderBy(x => x.TimeUtc).ThenBy(x => x.Nr)) {
 			string multTag = (q.IsMult1 ? "M1 " : "") + (q.IsMult2 ? "M2" : "");
 			var item = new ListViewItem(new[] { q.Nr.ToString(), q.TimeUtc.ToString("yyyy-MM-dd HH:mm"), q.Call, q.Band, q.Mode,
@@ -1234,7 +1235,7 @@ public class MainForm : Form {
 			lvScore.Items.Add(new ListViewItem(new[] { b.Band, b.Qsos.ToString(), b.Dupes.ToString(), b.Points.ToString(), b.Mult1.ToString(), b.Mult2.ToString() }));
 		}
 		var total = new ListViewItem(new[] { "Total", engine.TotalQsos.ToString(), engine.Summary.Sum(b => b.Dupes).ToString(), engine.TotalPoints.ToString(), engine.TotalMult1.ToString(), engine.TotalMult2.ToString() });
-		total.Font = new Font(lvScore.Font, FontStyle.Bold);
+		total.Font = totalFont = totalFont ?? new Font(lvScore.Font, FontStyle.Bold);
 		lvScore.Items.Add(total);
 		lvScore.EndUpdate();
 
@@ -1326,9 +1327,10 @@ public class MainForm : Form {
 				if (File.Exists(alt)) f = alt;
 			}
 			if (File.Exists(f)) {
-				// If the UDC file fails to load, scoring stays on the General contest without any
-				// message.
-				try { udc = UdcContest.Load(f); ApplyUdcMode(); } catch { }
+				// If the UDC file fails to load, scoring stays on the General contest and the
+				// operator is told.
+				try { udc = UdcContest.Load(f); ApplyUdcMode(); }
+				catch (Exception ex) { MessageBox.Show(this, "Gagal membaca UDC:\r\n" + f + "\r\n" + ex.Message + "\r\nScoring pakai mode umum.", "UDC"); }
 			} else {
 				MessageBox.Show(this, "File UDC tidak ditemukan:\r\n" + log.Header.UdcFile + "\r\nScoring pakai mode umum.", "UDC");
 			}

@@ -292,9 +292,9 @@ namespace SelbeNix
             // Setting SelectedIndex fires OnLogTypeChanged, which resets the Mode combo and may
             // overwrite Sent Exchange.
             cboLogType.SelectedIndex = sel >= 0 ? sel : 0;
-            // Assigned after the selection so the saved exchange, and the saved mode of an existing
-            // log, win over the UDC defaults.
-            txtSent.Text = h.SentExchange;
+            // Assigned after the selection so a saved exchange, and the saved mode of an existing
+            // log, win over the UDC defaults. An empty one keeps the UDC default.
+            if (h.SentExchange.Length > 0) txtSent.Text = h.SentExchange;
             if (current != null) SelectCombo(cboMode, h.CatMode);
             Theme.Apply(this);
         }
@@ -380,7 +380,10 @@ namespace SelbeNix
 
                 // If copying failed, src is still the original path and that file is loaded.
                 int idx = AddUdc(src);
-                if (idx >= 0) cboLogType.SelectedIndex = idx;
+                // The same index fires no change event, so a re-uploaded selected type is shown
+                // here.
+                if (idx >= 0 && idx == cboLogType.SelectedIndex) OnLogTypeChanged();
+                else if (idx >= 0) cboLogType.SelectedIndex = idx;
             }
         }
 

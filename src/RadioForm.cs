@@ -337,6 +337,8 @@ namespace SelbeNix
             lblCiv.Visible = txtCiv.Visible = (proto == "ICOM");
             foreach (Control ctl in new Control[] { cboPort, cboBaud, cboStop, chkDtr, chkRts, chkFollow, chkQsy, cboPoll, btnTest })
                 ctl.Enabled = on;
+            // The wait cursor marks a connection test still running; its button stays disabled.
+            if (UseWaitCursor) btnTest.Enabled = false;
         }
 
         // ---------------------------------------------------------------

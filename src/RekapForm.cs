@@ -63,6 +63,9 @@ namespace SelbeNix
         private readonly Color WarnaSama = Color.FromArgb(30, 132, 73);
         private readonly Color WarnaLain = Color.FromArgb(202, 111, 30);
         private readonly Color WarnaDx   = Color.FromArgb(125, 60, 152);
+        // Dipakai ulang tiap hitung ulang / format sel, bukan dibuat baru.
+        private readonly Font FontChip = new Font("Segoe UI", 9f, FontStyle.Bold);
+        private readonly Font FontStatus = new Font("Segoe UI", 8.25f, FontStyle.Bold);
 
         public RekapForm(LogFile logFile, UdcContest contest)
         {
@@ -527,7 +530,8 @@ namespace SelbeNix
         private void IsiChip(FlowLayoutPanel f, string awalan, IEnumerable<IGrouping<string, Baris>> grup)
         {
             f.SuspendLayout();
-            f.Controls.Clear();
+            // Disposing an old chip also removes it from the strip and frees its handle.
+            while (f.Controls.Count > 0) f.Controls[0].Dispose();
             foreach (var g in grup)
             {
                 string kunci = awalan + g.Key;
@@ -541,7 +545,7 @@ namespace SelbeNix
                 b.FlatAppearance.BorderColor = Theme.ButtonBorder;
                 b.BackColor = Theme.Button;
                 b.ForeColor = Theme.Text;
-                b.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                b.Font = FontChip;
                 b.Click += (s, ev) => Pilih(kunci);
                 f.Controls.Add(b);
             }
@@ -649,7 +653,7 @@ namespace SelbeNix
             // "LOKAL SAMA" rather than "SAMA".
             if (e.RowIndex < 0 || dgv.Columns[e.ColumnIndex].Name != "Status") return;
             string s = Convert.ToString(e.Value);
-            e.CellStyle.Font = new Font("Segoe UI", 8.25f, FontStyle.Bold);
+            e.CellStyle.Font = FontStatus;
             switch (s)
             {
                 case "DUPE": e.CellStyle.ForeColor = WarnaDupe; break;

@@ -55,7 +55,7 @@ namespace SelbeNix
             {
                 // Keeps the saved URL and token so the test can use the typed values without
                 // storing them. The finally block puts them back whether the lookup returns a
-                // result, returns null or throws.
+                // result, returns null or throws, unless OK has saved new ones meanwhile.
                 string oldUrl = AppSettings.LookupUrl, oldTok = AppSettings.LookupToken;
                 AppSettings.LookupUrl = txtUrl.Text.Trim();
                 AppSettings.LookupToken = txtToken.Text.Trim();
@@ -79,7 +79,7 @@ namespace SelbeNix
                 }
                 finally
                 {
-                    AppSettings.LookupUrl = oldUrl; AppSettings.LookupToken = oldTok;
+                    if (DialogResult != DialogResult.OK) { AppSettings.LookupUrl = oldUrl; AppSettings.LookupToken = oldTok; }
                     btnTest.Enabled = true;
                 }
             };

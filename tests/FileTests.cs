@@ -190,6 +190,14 @@ namespace SelbeNix.Tests
             Assert.Equal("", AppSettings.Cw.MacroNames[1]);
             Assert.Equal("plain text", AppSettings.Cw.MacroTexts[1]);
             Assert.Equal("", AppSettings.ServerToken);
+
+            // An ini that cannot be written is reported to the user.
+            File.Delete(ini);
+            Directory.CreateDirectory(ini);
+            string msg = null;
+            try { H.OnDialog(d => { msg = d.Text; d.Close(); }, AppSettings.Save); }
+            finally { Directory.Delete(ini); }
+            Assert.Equal("SelbeNix.ini", msg);
             H.ResetSettings();
         }
 
