@@ -1,14 +1,3 @@
-using Microsoft.CSharp;
-using System.CodeDom.Compiler;
-using System.Runtime.CompilerServices;
-using System.Windows.Forms;
-using System.Security.Principal;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Security.Cryptography;
-using System.Net.Mail;
-using System.Collections.Concurrent;
-using System.Management;
-
 namespace SelbeNix
 {
 	/// <summary>Antarmuka port CAT.</summary>

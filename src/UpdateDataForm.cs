@@ -1,19 +1,9 @@
-using Microsoft.CSharp;
-using System.CodeDom.Compiler;
-using System.Runtime.CompilerServices;
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Security.Principal;
-using System.Runtime.Serialization.Formatters.Binary;
-using System.Security.Cryptography;
-using System.Net.Mail;
-using System.ComponentModel.Design;
-using System.Collections.Concurrent;
 
 namespace SelbeNix
 {
-	// =========================================================== UpdateDataForm.cs
 	/// <summary>Form update data callsign: login akun web + unduh data callsign.</summary>
 	public class UpdateDataForm : Form
 	{
