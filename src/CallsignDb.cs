@@ -94,12 +94,12 @@ namespace SelbeNix
                 // Header fields are marker, format version, server epoch, record count and origin.
                 // Parse reads only field 2, so the epoch must stay in that position.
                 sb.Append("#WDLCALL\t1\t").Append(ServerTime).Append('\t').Append(data.Count).Append("\tlocal\n");
-                foreach (var pair in data.Values)
+                foreach (var r in data.Values)
                 {
                     // call name qth province locator
-                    sb.Append(pair.Call).Append('\t').Append(pair.Name).Append('\t')
-                      .Append(pair.Qth).Append('\t').Append(pair.Province).Append('\t')
-                      .Append(pair.Locator).Append("\t0\n");
+                    sb.Append(r.Call).Append('\t').Append(r.Name).Append('\t')
+                      .Append(r.Qth).Append('\t').Append(r.Province).Append('\t')
+                      .Append(r.Locator).Append("\t0\n");
                 }
             }
             byte[] sealedBytes = ProtectedData.Protect(Gzip(sb.ToString()), Entropy, DataProtectionScope.CurrentUser);
@@ -222,11 +222,11 @@ namespace SelbeNix
                 try { resp = await wc.DownloadStringTaskAsync(new Uri(Url("auth.php?action=me"))); }
                 catch (WebException ex)
                 {
-                    using (var hr0 = ex.Response as HttpWebResponse)
+                    using (var hr = ex.Response as HttpWebResponse)
                     {
                         // Only 401/403 end the session. Other errors return null so an offline user
                         // stays logged in.
-                        if (hr0 != null && (hr0.StatusCode == HttpStatusCode.Unauthorized || hr0.StatusCode == HttpStatusCode.Forbidden))
+                        if (hr != null && (hr.StatusCode == HttpStatusCode.Unauthorized || hr.StatusCode == HttpStatusCode.Forbidden))
                         { Logout(); return false; }
                         return null;   // gagal jaringan / error lain
                     }

@@ -85,18 +85,18 @@ namespace SelbeNix
 
         public bool SetDtr(bool on)
         {
-            var pport = port;
-            if (pport == null) return false;
+            var p = port;
+            if (p == null) return false;
             // Returns false instead of throwing when no port is open or the port rejects the
             // change.
-            try { pport.SetDtr(on); return true; } catch { return false; }
+            try { p.SetDtr(on); return true; } catch { return false; }
         }
 
         public bool SetRts(bool on)
         {
-            var pport = port;
-            if (pport == null) return false;
-            try { pport.SetRts(on); return true; } catch { return false; }
+            var p = port;
+            if (p == null) return false;
+            try { p.SetRts(on); return true; } catch { return false; }
         }
 
         // Minta radio beralih ke frekuensi (Hz) — dikerjakan di thread CAT.
@@ -235,10 +235,10 @@ namespace SelbeNix
 
         void ClosePort()
         {
-            var pport = port;
+            var p = port;
             // Cleared before Close so other threads see null instead of a closing port.
             port = null;
-            if (pport != null) pport.Close();
+            if (p != null) p.Close();
         }
 
         // ---------------- dispatcher protokol ----------------

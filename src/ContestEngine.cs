@@ -127,12 +127,12 @@ namespace SelbeNix
         /// <summary>Jarak antar pusat petak grid, km (-1 bila salah satu grid tak valid).</summary>
         public static double GridKm(string a, string b)
         {
-            double la, lo, lb, uo;
-            if (!GridSquareCenter(a, out la, out lo) || !GridSquareCenter(b, out lb, out uo)) return -1;
+            double latA, lonA, latB, lonB;
+            if (!GridSquareCenter(a, out latA, out lonA) || !GridSquareCenter(b, out latB, out lonB)) return -1;
             const double R = 6371.0, rad = Math.PI / 180;
             // Spherical law of cosines on a sphere of 6371 km. Identical grids give 0 km.
-            double c = Math.Sin(la * rad) * Math.Sin(lb * rad)
-                     + Math.Cos(la * rad) * Math.Cos(lb * rad) * Math.Cos((uo - lo) * rad);
+            double c = Math.Sin(latA * rad) * Math.Sin(latB * rad)
+                     + Math.Cos(latA * rad) * Math.Cos(latB * rad) * Math.Cos((lonB - lonA) * rad);
             // Rounding can push the cosine just past ±1, and Acos would then return NaN, so it is
             // clamped first.
             return Math.Acos(Math.Max(-1, Math.Min(1, c))) * R;
@@ -549,10 +549,10 @@ namespace SelbeNix
             Qso q = new Qso();
             q.Call = call;
             q.TimeUtc = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
-            double khz;
+            double mhz;
             if (double.TryParse(F(f, "FREQ").Replace(',', '.'), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out khz) && khz > 0)
-                q.FreqKhz = Math.Round(khz * 1000.0, 2);
+                System.Globalization.CultureInfo.InvariantCulture, out mhz) && mhz > 0)
+                q.FreqKhz = Math.Round(mhz * 1000.0, 2);
             string band = F(f, "BAND").ToUpperInvariant();
             // An unknown band name is replaced from the frequency when Bands.FromFreq finds one;
             // otherwise the original name is kept.

@@ -198,15 +198,15 @@ namespace SelbeNix
                 int pos = 0;
                 // Reads an unsigned varint: low 7 bits first, the high bit set means another byte
                 // follows. Bytes 0xAC 0x02 give 44 + 2·128 = 300.
-                Func<long> bd = delegate { long v = 0; int s = 0; while (true) { byte b = mentah[pos++]; v |= (long)(b & 127) << s; if ((b & 128) == 0) break; s += 7; } return v; };
+                Func<long> varint = delegate { long v = 0; int s = 0; while (true) { byte b = mentah[pos++]; v |= (long)(b & 127) << s; if ((b & 128) == 0) break; s += 7; } return v; };
                 // Zigzag decode maps 0, 1, 2, 3, 4 to 0, −1, 1, −2, 2, so small negative deltas
                 // stay short.
                 Func<long, int> uzig = v => (int)((v & 1) == 0 ? v >> 1 : -((v + 1) >> 1));
-                int kfit = (int)bd();
-                for (int f = 0; f < kfit; f++)
+                int jumlahBentuk = (int)varint();
+                for (int f = 0; f < jumlahBentuk; f++)
                 {
                     var d = new Daratan(); d.Kelas = mentah[pos++];
-                    int n = (int)bd(); d.X = new double[n]; d.Y = new double[n];
+                    int n = (int)varint(); d.X = new double[n]; d.Y = new double[n];
                     // The 999/−999 starting bounds are replaced by the first point. A shape with
                     // zero points keeps them.
                     long jx = 0, jy = 0; d.MinX = 999; d.MaxX = -999; d.MinY = 999; d.MaxY = -999;
@@ -214,7 +214,7 @@ namespace SelbeNix
                     {
                         // Points are stored as deltas from the previous point, so the running sums
                         // must not be reset inside a shape.
-                        jx += uzig(bd()); jy += uzig(bd());
+                        jx += uzig(varint()); jy += uzig(varint());
                         // Coordinates are hundredths of a degree: 10682 becomes 106.82°. Y is kept
                         // already Mercator-projected, so bounds are in projected units too.
                         d.X[i] = jx / 100.0; d.Y[i] = Merc(jy / 100.0);

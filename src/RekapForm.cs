@@ -44,8 +44,8 @@ namespace SelbeNix
             public Qso Sumber;
         }
         private readonly Dictionary<string, Label> angka = new Dictionary<string, Label>();
-        private readonly FlowLayoutPanel lblBand = new FlowLayoutPanel();
-        private readonly FlowLayoutPanel lblMode = new FlowLayoutPanel();
+        private readonly FlowLayoutPanel chipBand = new FlowLayoutPanel();
+        private readonly FlowLayoutPanel chipMode = new FlowLayoutPanel();
         private readonly Label lblLokalInfo = new Label();
         private readonly Label lblDaftar = new Label();
         private readonly DataGridView dgv = new DataGridView();
@@ -199,10 +199,10 @@ namespace SelbeNix
             y += 234;
             var grpB = BuatPanel("Per band  /  per mode (QSO valid)", 12, y, 936, 62);
             grpB.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            lblBand.Location = new Point(10, 22); lblBand.Size = new Size(455, 34);
-            lblMode.Location = new Point(470, 22); lblMode.Size = new Size(455, 34);
-            lblMode.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            foreach (var f in new[] { lblBand, lblMode })
+            chipBand.Location = new Point(10, 22); chipBand.Size = new Size(455, 34);
+            chipMode.Location = new Point(470, 22); chipMode.Size = new Size(455, 34);
+            chipMode.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            foreach (var f in new[] { chipBand, chipMode })
             {
                 f.WrapContents = false; f.AutoScroll = false; f.BackColor = Color.Transparent;
                 grpB.Controls.Add(f);
@@ -506,10 +506,10 @@ namespace SelbeNix
                 SetAngka("ca:" + i, valid.Count(r => r.Pfx.Length > 0 && r.Ca == d));
             }
 
-            IsiChip(lblBand, "b:", valid.GroupBy(r => r.Band).OrderBy(g => PetaGeo.UrutBand(g.Key)));
+            IsiChip(chipBand, "b:", valid.GroupBy(r => r.Band).OrderBy(g => PetaGeo.UrutBand(g.Key)));
             // Bands follow the band-plan order from PetaGeo.UrutBand; modes are listed from most
             // to fewest QSOs.
-            IsiChip(lblMode, "m:", valid.GroupBy(r => r.Mode).OrderByDescending(g => g.Count()));
+            IsiChip(chipMode, "m:", valid.GroupBy(r => r.Mode).OrderByDescending(g => g.Count()));
 
             lblLokalInfo.Text = lokalSaya.Length > 0
                 ? "Lokal saya: " + lokalSaya + "  -  QSO dengan stasiun dari kota/kab yang sama dihitung \"Lokal sama\"."

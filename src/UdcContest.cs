@@ -139,9 +139,9 @@ namespace SelbeNix
                     // baris multiplier: "RDA11,RDA12"; bagian setelah '=' diabaikan
                     string mults = line;
                     // Text after '=' is dropped: "RDA11,RDA12=Moscow" gives RDA11 and RDA12. A
-                    // line that starts with '=' is kept whole because semi must be greater than 0.
-                    int semi = mults.IndexOf('=');
-                    if (semi > 0) mults = mults.Substring(0, semi);
+                    // line that starts with '=' is kept whole because cut must be greater than 0.
+                    int cut = mults.IndexOf('=');
+                    if (cut > 0) mults = mults.Substring(0, cut);
                     foreach (string m in mults.Split(new char[] { ',', ' ', '\t' },
                              StringSplitOptions.RemoveEmptyEntries))
                         c.ValidMults.Add(m.Trim());
