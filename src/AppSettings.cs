@@ -20,7 +20,7 @@ namespace SelbeNix
         public static string MyEmail = "";        // e-mail (header Cabrillo EMAIL)
         // Template endpoint cek CALL, {CALL} diganti callsign.
         public const string DefaultLookupUrl = "https://dx.logger.example/lookup.php?callsign={CALL}";
-        public static string LookupUrl = "https://dx.logger.example/lookup.php?callsign={CALL}";
+        public static string LookupUrl = DefaultLookupUrl;
         public static string LookupToken = "";    // opsional: dikirim sbg X-Token (backend v2+)
         public static bool AutoLookup = true;     // lookup otomatis saat Call selesai diketik
         public static string LastLog = "";

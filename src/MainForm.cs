@@ -948,11 +948,9 @@ public class MainForm : Form {
 		lstCheck.BeginUpdate();
 		lstCheck.Items.Clear();
 		if (text.Length >= 2) {
-			var shown = new HashSet<string>();
 			foreach (var g in log.Qsos.Where(q => q.Call.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).GroupBy(q => q.Call)) {
 				string bands = string.Join(",", g.Select(q => q.Band).Distinct());
 				lstCheck.Items.Add(g.Key.PadRight(11) + " " + bands);
-				shown.Add(g.Key);
 				// At most 40 calls are listed.
 				if (lstCheck.Items.Count >= 40) break;
 			}

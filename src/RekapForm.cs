@@ -494,10 +494,7 @@ namespace SelbeNix
             SetAngka("unk", valid.Count(r => r.Pfx.Length > 0 && r.Kota.Length == 0));
 
             foreach (var p in new[] { "YB", "YC", "YD", "YH" })
-            {
-                string pp = p;
-                SetAngka("p:" + p, valid.Count(r => r.Pfx == pp));
-            }
+                SetAngka("p:" + p, valid.Count(r => r.Pfx == p));
             SetAngka("ucall", valid.Select(r => r.Dasar).Distinct(StringComparer.OrdinalIgnoreCase).Count());
             for (int i = 0; i <= 9; i++)
             {

@@ -224,7 +224,7 @@ namespace SelbeNix
 				// With no recorded server time there is no baseline for a delta, so a full
 				// download is forced even when Update Perubahan was clicked.
 				int n = await CallsignDb.UpdateAsync(full || CallsignDb.ServerTime == 0);
-				SetStatus((full ? "Selesai: " : "Selesai: ") + n.ToString("N0") + " callsign diterima.", false);
+				SetStatus("Selesai: " + n.ToString("N0") + " callsign diterima.", false);
 			}
 			catch (Exception ex)
 			{
