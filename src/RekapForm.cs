@@ -527,8 +527,11 @@ namespace SelbeNix
         private void IsiChip(FlowLayoutPanel f, string awalan, IEnumerable<IGrouping<string, Baris>> grup)
         {
             f.SuspendLayout();
-            // Disposing an old chip also removes it from the strip and frees its handle.
-            while (f.Controls.Count > 0) f.Controls[0].Dispose();
+            // A recount can run inside a chip's own click (LOKAL SAYA's Leave), so old chips are
+            // only taken off the strip here and disposed at the following recount.
+            foreach (var c in f.Tag as Control[] ?? new Control[0]) c.Dispose();
+            f.Tag = f.Controls.Cast<Control>().ToArray();
+            f.Controls.Clear();
             foreach (var g in grup)
             {
                 string kunci = awalan + g.Key;

@@ -167,7 +167,7 @@ namespace SelbeNix.Tests
         public void RekapCountsDupesLocalsPrefixesAndCallAreas()
         {
             var log = new LogFile();
-            log.Qsos.AddRange(new[] { H.Q("YB1ABC"), H.Q("YB1ABC", min: 1), H.Q("YC2AA", min: 2), H.Q("YD3AA/4", min: 3), H.Q("JA1AA", min: 4) });
+            log.Qsos.AddRange(new[] { H.Q("YB1ABC"), H.Q("YB1ABC", min: 1), H.Q("YC2AA", min: 2), H.Q("YD3AA/4", min: 3), H.Q("JA1AA", "20M", min: 4) });
             log.Qsos[0].Qth = "Kota Bandung"; log.Qsos[2].Qth = "Semarang"; log.Qsos[3].Qth = "Solo";
             using (var r = new RekapForm(log, UdcContest.General()))
             {
@@ -187,6 +187,15 @@ namespace SelbeNix.Tests
                 Assert.Equal("1", n("Jumlah QSO (DUPE)"));
                 H.All(r).OfType<ComboBox>().First(c => c.Items.Contains("Semua band")).SelectedIndex = 0;
                 Assert.Equal(5, grid.Rows.Count);
+                // A band chip pressed while LOKAL SAYA has the focus: its Leave recounts in the
+                // middle of the chip's own click.
+                H.All(r).OfType<TextBox>().Single().Focus();
+                var chip = H.All(r).OfType<Button>().Single(b => b.Text == "20M  1");
+                var wndProc = typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                foreach (int msg in new[] { 0x201, 0x202 })   // WM_LBUTTONDOWN, WM_LBUTTONUP
+                    wndProc.Invoke(chip, new object[] { Message.Create(chip.Handle, msg, (IntPtr)(msg == 0x201 ? 1 : 0), (IntPtr)0x50005) });
+                Assert.Equal("JA1AA", grid.Rows.Cast<DataGridViewRow>().Single().Cells[3].Value);
+                Assert.StartsWith("DAFTAR QSO  -  Band 20M: 1 QSO", H.All(r).OfType<Label>().Single(l => l.Text.StartsWith("DAFTAR")).Text);
             }
         }
 
